@@ -289,7 +289,7 @@ namespace CheckDB
 
                 // If the manager database is missing, it is created by copying manager.mdb. With
                 // neither file present, the whole transfer is skipped.
-                if (!File.Exists(mainPath + "\\filesdatabase\\mymanager.mdb"))
+                if (!File.Exists(mainPath + "\\filesdatabase\\MyManager.mdb"))
                 {
                     if (!File.Exists(mainPath + "\\filesdatabase\\manager.mdb"))
                         return;
