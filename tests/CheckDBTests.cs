@@ -27,9 +27,9 @@ namespace CheckDB.Tests
             {
                 Directory.CreateDirectory(Path.Combine(Dir, "filesdatabase"));
                 if (withLog)
-                    Sql(Log, System.IO.File.ReadAllText(Path.Combine(Root, "db", "log.sql")));
+                    Sql(Log, File.ReadAllText(Path.Combine(Root, "db", "log.sql")));
                 if (withManager)
-                    Sql(Path.Combine(Dir, "filesdatabase", "manager.mdb"), System.IO.File.ReadAllText(Path.Combine(Root, "db", "manager.sql")));
+                    Sql(Path.Combine(Dir, "filesdatabase", "manager.mdb"), File.ReadAllText(Path.Combine(Root, "db", "manager.sql")));
             }
 
             public object Sql(string file, string sql, params object[] values)
@@ -48,8 +48,8 @@ namespace CheckDB.Tests
             {
                 string path = Path.Combine(Dir, name);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                System.IO.File.WriteAllText(path, name);
-                System.IO.File.SetLastWriteTime(path, DateTime.Now.AddDays(-daysOld));
+                File.WriteAllText(path, name);
+                File.SetLastWriteTime(path, DateTime.Now.AddDays(-daysOld));
                 return path;
             }
 
@@ -70,10 +70,10 @@ namespace CheckDB.Tests
             }
         }
 
-        static long AddQso(Folder f, string mycall, string operatorCall, string date, string modo, int codedxcc = 291, string county = "X", string waip = "")
+        static long AddQso(Folder f, string mycall, string operatorCall, string date, string modo, int codedxcc = 291, string waip = "")
         {
-            return (long)f.Sql(f.Log, "INSERT INTO mylog (MYCALL, OPERATOR, MYLOCATOR, DATAUTC, MODO, PROP, QSLS, QSLR, WAS, WAIP, WABP, CODEDXCC, DXCC, County) VALUES (@p0, @p1, NULL, @p2, @p3, NULL, 'R', 'R', '[MA] MASSACHUSSETS', @p4, '[AN] ANTWERP', @p5, 'OLD', @p6); SELECT last_insert_rowid()",
-                mycall, operatorCall, date, modo, waip, codedxcc, county);
+            return (long)f.Sql(f.Log, "INSERT INTO mylog (MYCALL, OPERATOR, MYLOCATOR, DATAUTC, MODO, PROP, QSLS, QSLR, WAS, WAIP, WABP, CODEDXCC, DXCC, County) VALUES (@p0, @p1, NULL, @p2, @p3, NULL, @p4, @p4, @p5, @p6, @p7, @p8, @p9, @p10); SELECT last_insert_rowid()",
+                mycall, operatorCall, date, modo, "R", "[MA] MASSACHUSSETS", waip, "[AN] ANTWERP", codedxcc, "OLD", "X");
         }
 
         static object Value(Folder f, string column, long id)
@@ -94,7 +94,7 @@ namespace CheckDB.Tests
             Assert.Equal("IK0ABC", Value(f, "OPERATOR", id));
             Assert.Equal(1L, f.Sql(f.Log, "SELECT COUNT(*) FROM EQSL"));
             Assert.False(File.Exists(old));
-            Assert.Equal("W1BB", f.Sql(f.Manager, "SELECT MANAG FROM Managers WHERE CALL = 'K1AA'"));
+            Assert.Equal("W1BB", f.Sql(f.Manager, "SELECT MANAG FROM Managers WHERE CALL = @p0", "K1AA"));
         }
 
         [Theory]
@@ -126,8 +126,8 @@ namespace CheckDB.Tests
             long empty = AddQso(f, "IK0ABC", "", "2020-01-01 10:00:00", "BPSK31", 110);
             long kept = AddQso(f, "IK0ABC", "IZ0OP", "2020-01-01 10:00:00", "AMTOR-ARQ", 502, waip: "[CI] CARBONIA-IGLESIAS");
             long thr = AddQso(f, "IK0XYZ", "IK0XYZ", "2020-01-01 10:00:00", "THROB", 428, waip: "[OG] OGLIASTRA");
-            f.Sql(f.Log, "UPDATE mylog SET MYLOCATOR = 'JN00' WHERE ID = @p0", kept);
-            f.Sql(f.Log, "INSERT INTO AWDTABLE (AIDQSO, ADXCC, AWAS) VALUES (@p0, 'L', 'L')", empty);
+            f.Sql(f.Log, "UPDATE mylog SET MYLOCATOR = @p1 WHERE ID = @p0", kept, "JN00");
+            f.Sql(f.Log, "INSERT INTO AWDTABLE (AIDQSO, ADXCC, AWAS) VALUES (@p0, @p1, @p1)", empty, "L");
 
             f.Start();
 
@@ -147,15 +147,15 @@ namespace CheckDB.Tests
             long id = AddQso(f, "IK0ABC", "IK0ABC", "2020-01-01 10:00:00", "CW");
             long dated = AddQso(f, "IK0ABC", "IK0ABC", "2020-01-02 10:00:00", "CW");
             long added = AddQso(f, "IK0ABC", "IK0ABC", "2020-01-03 10:00:00", "CW");
-            f.Sql(f.Log, "INSERT INTO EQSL (EID, DATEQSLS, DATEQSLR, EQSLS, EQSLR, LOTWQSLR, CLUBLOG) VALUES (@p0, 'not a date', '1947-12-31 00:00:00', '', 'Y', 'Y', 'Y')", id);
-            f.Sql(f.Log, "INSERT INTO EQSL (EID, DATEQSLS, DATEQSLR) VALUES (@p0, '1948-01-01 00:00:00', '2020-02-01 10:00:00'), (999, NULL, NULL)", dated);
+            f.Sql(f.Log, "INSERT INTO EQSL (EID, DATEQSLS, DATEQSLR, EQSLS, EQSLR, LOTWQSLR, CLUBLOG) VALUES (@p0, @p1, @p2, @p3, @p4, @p4, @p4)", id, "not a date", "1947-12-31 00:00:00", "", "Y");
+            f.Sql(f.Log, "INSERT INTO EQSL (EID, DATEQSLS, DATEQSLR) VALUES (@p0, @p1, @p2), (@p3, NULL, NULL)", dated, "1948-01-01 00:00:00", "2020-02-01 10:00:00", 999);
 
             f.Start();
 
             Assert.Equal("||N|Y|N|Y|N|N|Y|N", f.Sql(f.Log, "SELECT IFNULL(DATEQSLS, '') || '|' || IFNULL(DATEQSLR, '') || '|' || EQSLS || '|' || EQSLR || '|' || LOTWQSLS || '|' || LOTWQSLR || '|' || HRDNET || '|' || ENZOLOG || '|' || CLUBLOG || '|' || ClubLogQSLr FROM EQSL WHERE EID = @p0", id));
             Assert.Equal("1948-01-01 00:00:00|2020-02-01 10:00:00", f.Sql(f.Log, "SELECT DATEQSLS || '|' || DATEQSLR FROM EQSL WHERE EID = @p0", dated));
-            Assert.Equal(0L, f.Sql(f.Log, "SELECT COUNT(*) FROM EQSL WHERE EID = 999"));
-            Assert.Equal(1L, f.Sql(f.Log, "SELECT COUNT(*) FROM EQSL WHERE EID = @p0 AND EQSLR = 'N'", added));
+            Assert.Equal(0L, f.Sql(f.Log, "SELECT COUNT(*) FROM EQSL WHERE EID = @p0", 999));
+            Assert.Equal(1L, f.Sql(f.Log, "SELECT COUNT(*) FROM EQSL WHERE EID = @p0 AND EQSLR = @p1", added, "N"));
             Assert.Equal("N|N|N", f.Sql(f.Log, "SELECT ADXCC || '|' || ADCI || '|' || ADAI FROM AWDTABLE WHERE AIDQSO = @p0", added));
             Assert.Equal(3L, f.Sql(f.Log, "SELECT COUNT(*) FROM AWDTABLE"));
         }
@@ -178,8 +178,8 @@ namespace CheckDB.Tests
         public void ManagerTransfer_MovesNewRowsOnEveryRun()
         {
             Folder f = new Folder();
-            f.Sql(Path.Combine(f.Dir, "filesdatabase", "manager.mdb"), "INSERT INTO Managers (CALL, MANAG) VALUES ('K1AA', 'W1BB'), ('', 'X'), (NULL, 'Y')");
-            f.Sql(f.Log, "INSERT INTO MyManagers (CALL, MANAG) VALUES ('K1AA', 'W1BB'), ('DL1X', 'DL2Y'), ('DL1X', 'DL2Y'), ('DL1X', 'DL3Z')");
+            f.Sql(Path.Combine(f.Dir, "filesdatabase", "manager.mdb"), "INSERT INTO Managers (CALL, MANAG) VALUES (@p0, @p1), (@p2, @p3), (NULL, @p4)", "K1AA", "W1BB", "", "X", "Y");
+            f.Sql(f.Log, "INSERT INTO MyManagers (CALL, MANAG) VALUES (@p0, @p1), (@p2, @p3), (@p2, @p3), (@p2, @p4)", "K1AA", "W1BB", "DL1X", "DL2Y", "DL3Z");
 
             f.Start();
             f.Sql(f.Log, "INSERT INTO MyManagers (CALL, MANAG) VALUES (@p0, @p1)", "EA1Z", "EA2Z");
@@ -244,7 +244,7 @@ namespace CheckDB.Tests
         {
             Folder f = new Folder(withLog: false);
             File.Copy(Path.Combine(f.Dir, "filesdatabase", "manager.mdb"), f.Manager);
-            f.Sql(f.Manager, "INSERT INTO Managers (CALL, MANAG) VALUES ('', 'W1BB')");
+            f.Sql(f.Manager, "INSERT INTO Managers (CALL, MANAG) VALUES (@p0, @p1)", "", "W1BB");
 
             f.Start();
 
