@@ -26,7 +26,6 @@ static const char *map(const char *path, char *buf)
 
 int stat(const char *path, struct stat *st) { REAL(stat); return real(map(path, buf), st); }
 int lstat(const char *path, struct stat *st) { REAL(lstat); return real(map(path, buf), st); }
-int access(const char *path, int mode) { REAL(access); return real(map(path, buf), mode); }
 int unlink(const char *path) { REAL(unlink); return real(map(path, buf)); }
 DIR *opendir(const char *path) { REAL(opendir); return real(map(path, buf)); }
 
