@@ -153,7 +153,7 @@ namespace CheckDB
         private static SqlState OpenConnToDBLogThread()
         {
 
-            SqlState Response = Program.SqlState.ExecSqlOK;
+            SqlState Response = SqlState.ExecSqlOK;
 
             try
             {
@@ -166,7 +166,7 @@ namespace CheckDB
             }
             catch
             {
-                Response = Program.SqlState.ExecSqlError;
+                Response = SqlState.ExecSqlError;
             }
 
             return Response;
@@ -177,7 +177,7 @@ namespace CheckDB
         private static SqlState CloseConnToDBLogThread()
         {
 
-            SqlState Response = Program.SqlState.ExecSqlOK;
+            SqlState Response = SqlState.ExecSqlOK;
 
             try
             {
