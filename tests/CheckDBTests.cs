@@ -21,6 +21,7 @@ namespace CheckDB.Tests
             public readonly string Dir = Directory.CreateTempSubdirectory("checkdb").FullName;
             public string Log => Path.Combine(Dir, "log.mdb");
             public string Manager => Path.Combine(Dir, "filesdatabase", "MyManager.mdb");
+            public string ManagerTemplate => Path.Combine(Dir, "filesdatabase", "manager.mdb");
             public string Output;
 
             public Folder(bool withLog = true, bool withManager = true)
@@ -29,7 +30,7 @@ namespace CheckDB.Tests
                 if (withLog)
                     Sql(Log, File.ReadAllText(Path.Combine(Root, "db", "log.sql")));
                 if (withManager)
-                    Sql(Path.Combine(Dir, "filesdatabase", "manager.mdb"), File.ReadAllText(Path.Combine(Root, "db", "manager.sql")));
+                    Sql(ManagerTemplate, File.ReadAllText(Path.Combine(Root, "db", "manager.sql")));
             }
 
             public object Sql(string file, string sql, params object[] values)
@@ -178,7 +179,7 @@ namespace CheckDB.Tests
         public void ManagerTransfer_MovesNewRowsOnEveryRun()
         {
             Folder f = new Folder();
-            f.Sql(Path.Combine(f.Dir, "filesdatabase", "manager.mdb"), "INSERT INTO Managers (CALL, MANAG) VALUES (@p0, @p1), (@p2, @p3), (NULL, @p4)", "K1AA", "W1BB", "", "X", "Y");
+            f.Sql(f.ManagerTemplate, "INSERT INTO Managers (CALL, MANAG) VALUES (@p0, @p1), (@p2, @p3), (NULL, @p4)", "K1AA", "W1BB", "", "X", "Y");
             f.Sql(f.Log, "INSERT INTO MyManagers (CALL, MANAG) VALUES (@p0, @p1), (@p2, @p3), (@p2, @p3), (@p2, @p4)", "K1AA", "W1BB", "DL1X", "DL2Y", "DL3Z");
 
             f.Start();
@@ -229,7 +230,7 @@ namespace CheckDB.Tests
         {
             Folder f = new Folder(withManager: withoutTable);
             if (withoutTable)
-                f.Sql(Path.Combine(f.Dir, "filesdatabase", "manager.mdb"), "DROP TABLE Managers");
+                f.Sql(f.ManagerTemplate, "DROP TABLE Managers");
             f.Sql(f.Log, "INSERT INTO MyManagers (CALL, MANAG) VALUES (@p0, @p1)", "K1AA", "W1BB");
 
             f.Start();
@@ -243,7 +244,7 @@ namespace CheckDB.Tests
         public void MissingLogDatabase_PrintsTheErrorAndCreatesNothing()
         {
             Folder f = new Folder(withLog: false);
-            File.Copy(Path.Combine(f.Dir, "filesdatabase", "manager.mdb"), f.Manager);
+            File.Copy(f.ManagerTemplate, f.Manager);
             f.Sql(f.Manager, "INSERT INTO Managers (CALL, MANAG) VALUES (@p0, @p1)", "", "W1BB");
 
             f.Start();
